@@ -5,6 +5,7 @@ using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Threading;
 
 namespace Costura
@@ -66,6 +67,7 @@ namespace Costura
             return null;
         }
 
+        [ModuleInitializer]
         public static void Attach()
         {
             // The atomic exchange registers the handler only once, even when called concurrently.
