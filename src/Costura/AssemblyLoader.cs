@@ -204,7 +204,7 @@ namespace Costura
                 }
 
                 // Let CLR resolve Retargetable assemblies
-                if (requestedAssemblyName.Flags == AssemblyNameFlags.Retargetable)
+                if ((requestedAssemblyName.Flags & AssemblyNameFlags.Retargetable) != 0)
                     assembly = Assembly.Load(requestedAssemblyName);
             }
 

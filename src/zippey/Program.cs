@@ -65,7 +65,9 @@ namespace zippey
         /// </summary>
         public static void encode(Stream input, Stream output, bool ignoreLineEndings = false)
         {
-            using (var textOutput = new StreamWriter(output, ENCODING, 1024, true))
+            // The byte order mark is written with the listing, so input that passes through gets
+            // none.
+            using (var textOutput = new StreamWriter(output, new UTF8Encoding(false), 1024, true))
             {
                 using (var tempZipInput = new MemoryStream())
                 {
@@ -86,11 +88,11 @@ namespace zippey
                     using (var reader = new StreamReader(tempZipInput, ENCODING, false, 1024, true))
                     {
                         string content = reader.ReadToEnd();
-                        // Input that does not start with the zip local header signature is written
-                        // back as decoded UTF-8 text.
+                        // Input that does not start with the zip local header signature is copied
+                        // out unchanged.
                         if (!content.StartsWith("PK\u0003\u0004")) // 'PK' magic header for zip files
                         {
-                            textOutput.Write(content);
+                            tempZipInput.WriteTo(output);
                             return;
                         }
                     }
@@ -103,6 +105,7 @@ namespace zippey
                         // Header lines and text content are both terminated with CRLF, which
                         // decode relies on.
                         textOutput.NewLine = NEW_LINE;
+                        textOutput.Write('\uFEFF');
                         foreach (ZipArchiveEntry entry in archive.Entries)
                         {
                             byte[] buffer = null;
@@ -119,8 +122,8 @@ namespace zippey
                             string extension = Path.GetExtension(entry.FullName).ToLower();
                             try
                             {
-                                // try text
-                                string strdata = ENCODING.GetString(buffer);
+                                // try text; bytes that are not valid UTF-8 throw and go to base64
+                                string strdata = new UTF8Encoding(false, true).GetString(buffer);
                                 // All line breaks become CRLF, so the recorded newline is the only
                                 // trace of the original style.
                                 string cleanedData = regexNewLines_.Replace(strdata, NEW_LINE);
@@ -133,8 +136,8 @@ namespace zippey
 
                                 bool mixedLineEndings;
                                 // Gives a token such as "CRLF", "LF" or "CR" that decode turns
-                                // back into characters.
-                                string newline = GetCommonNewLine(strdata, out mixedLineEndings).Replace("\r", "CR").Replace("\n", "LF");
+                                // back into characters; text without a line break records CRLF.
+                                string newline = (GetCommonNewLine(strdata, out mixedLineEndings) ?? NEW_LINE).Replace("\r", "CR").Replace("\n", "LF");
                                 if (mixedLineEndings) Console.Error.WriteLine($"File: '{entry.FullName}' has mixed line endings!");
 
                                 // Text header is length|bytes|A|newline|name, or

@@ -14,6 +14,7 @@ namespace zippey.Tests
         private static readonly byte[] LfText = Encoding.UTF8.GetBytes("one\ntwo\n");
         private static readonly byte[] CrlfXml = Encoding.UTF8.GetBytes("<a>\r\n</a>");
         private static readonly byte[] Binary = { 0, 1, 2, 255, 10 };
+        private static readonly byte[] Latin1Text = Encoding.Latin1.GetBytes("caf\u00e9\n");
 
         private static byte[] Zip(params (string Name, byte[] Data)[] entries)
         {
@@ -107,7 +108,7 @@ namespace zippey.Tests
         [Fact]
         public void InputOfTheOtherKindPassesThrough()
         {
-            Assert.Equal("not\na zip", Text(Encode(Encoding.UTF8.GetBytes("not\na zip"))));
+            Assert.Equal(Latin1Text, Encode(Latin1Text));
             var zip = SampleZip();
             Assert.Equal(zip, Decode(zip));
         }
@@ -142,7 +143,8 @@ namespace zippey.Tests
                 ("control.dat", Encoding.UTF8.GetBytes("a\u0007b\n")),
                 ("printable.cfg", Encoding.UTF8.GetBytes("k=v\n")),
                 ("oneline.cfg", Encoding.UTF8.GetBytes("k=v")),
-                ("mixed.txt", Encoding.UTF8.GetBytes("a\r\nb\nc\n")));
+                ("mixed.txt", Encoding.UTF8.GetBytes("a\r\nb\nc\n")),
+                ("latin.txt", Latin1Text));
             var error = new StringWriter();
             var original = Console.Error;
             Console.SetError(error);
@@ -151,9 +153,10 @@ namespace zippey.Tests
             finally { Console.SetError(original); }
 
             var headers = Text(listing).Split("\r\n").Where(l => l.Contains('|'));
-            Assert.Equal(new[] { "8|4|B|BIN|control.dat", "4|4|A|LF|printable.cfg", "4|3|B|BIN|oneline.cfg", "6|7|A|LF|mixed.txt" }, headers);
+            Assert.Equal(new[] { "8|4|B|BIN|control.dat", "4|4|A|LF|printable.cfg", "3|3|A|CRLF|oneline.cfg", "6|7|A|LF|mixed.txt", "8|5|B|BIN|latin.txt" }, headers);
             Assert.Contains("File: 'mixed.txt' has mixed line endings!", error.ToString());
             Assert.Equal("a\nb\nc\n", Encoding.UTF8.GetString(Entry(Decode(listing), "mixed.txt")));
+            Assert.Equal(Latin1Text, Entry(Decode(listing), "latin.txt"));
         }
 
         [Fact]
