@@ -14,6 +14,7 @@ namespace zippey
     public class Program
     {
         private static readonly Encoding ENCODING = Encoding.UTF8;
+        private static readonly Encoding STRICT_ENCODING = new UTF8Encoding(false, true);
         private static string[] TEXT_EXTENSIONS = new string[] { ".txt", ".html", ".xml", ".eo" };
         private static string NEW_LINE = "\r\n";
         private static string NEW_LINE_FOR_LENGTH = "\n";
@@ -123,7 +124,7 @@ namespace zippey
                             try
                             {
                                 // try text; bytes that are not valid UTF-8 throw and go to base64
-                                string strdata = new UTF8Encoding(false, true).GetString(buffer);
+                                string strdata = STRICT_ENCODING.GetString(buffer);
                                 // All line breaks become CRLF, so the recorded newline is the only
                                 // trace of the original style.
                                 string cleanedData = regexNewLines_.Replace(strdata, NEW_LINE);

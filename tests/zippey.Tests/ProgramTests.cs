@@ -155,8 +155,9 @@ namespace zippey.Tests
             var headers = Text(listing).Split("\r\n").Where(l => l.Contains('|'));
             Assert.Equal(new[] { "8|4|B|BIN|control.dat", "4|4|A|LF|printable.cfg", "3|3|A|CRLF|oneline.cfg", "6|7|A|LF|mixed.txt", "8|5|B|BIN|latin.txt" }, headers);
             Assert.Contains("File: 'mixed.txt' has mixed line endings!", error.ToString());
-            Assert.Equal("a\nb\nc\n", Encoding.UTF8.GetString(Entry(Decode(listing), "mixed.txt")));
-            Assert.Equal(Latin1Text, Entry(Decode(listing), "latin.txt"));
+            var decoded = Decode(listing);
+            Assert.Equal("a\nb\nc\n", Encoding.UTF8.GetString(Entry(decoded, "mixed.txt")));
+            Assert.Equal(Latin1Text, Entry(decoded, "latin.txt"));
         }
 
         [Fact]
